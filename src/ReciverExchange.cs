@@ -31,6 +31,7 @@ namespace RabbitMQ.Core
             };
 
             consumer.Received += receiverHandler;
+            channel.BasicConsume(queue: queueName, autoAck: true, consumer: consumer);
         }
 
         #region IDisposable Support

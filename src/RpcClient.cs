@@ -11,7 +11,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Microsoft.Extensions.DependencyInjection;
-using TaldaLix.Core.OperationResults;
+using DradaVel.OperationResults;
 
 namespace RabbitMQ.Core
 {

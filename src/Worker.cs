@@ -20,8 +20,7 @@ namespace RabbitMQ.Core
         }
 
         /// <summary>
-        /// Exceptions from the action are only logged. This override never acks, so acknowledgement
-        /// depends on how the base class consumes the queue.
+        /// Exceptions from the action are only logged; each delivery is acked after the action.
         /// </summary>
         protected override void OnReceived(object model, BasicDeliverEventArgs args)
         {
@@ -42,6 +41,10 @@ namespace RabbitMQ.Core
             catch (Exception e)
             {
                 Console.WriteLine(" [.] Error : " + e.Message);
+            }
+            finally
+            {
+                channel.Model.BasicAck(args.DeliveryTag, false);
             }
         }
     }

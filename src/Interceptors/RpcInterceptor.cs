@@ -53,10 +53,12 @@ namespace RabbitMQ.Core.Interceptors
           {
             var returnString = operationResult.Item;
             var rpcDescriptor = JsonConvert.DeserializeObject<RpcValueDescription>(returnString);
+            var isTaskOfT = invocation.Method.ReturnType.IsGenericType && invocation.Method.ReturnType.GetGenericTypeDefinition().Equals(typeof(Task<>));
+            var valueType = isTaskOfT ? invocation.Method.ReturnType.GetGenericArguments()[0] : invocation.Method.ReturnType;
             // A literal "null" in any letter case becomes null and is not converted to the return
             // type.
             var returnValue = rpcDescriptor.ValueJson.ToLower() == "null" ? null :
-            rpcDescriptor.FromRpcValueDescription(invocation.Method.ReturnType, configuration.IncludeTypeDescription());
+            rpcDescriptor.FromRpcValueDescription(valueType, configuration.IncludeTypeDescription());
             // Returning the value from the server
             if (invocation.Method.ReturnType == typeof(Task))
             {
@@ -64,11 +66,10 @@ namespace RabbitMQ.Core.Interceptors
               // returned.
               invocation.ReturnValue = Task.CompletedTask;
             }
-            else if (invocation.Method.ReturnType.IsGenericType && invocation.Method.ReturnType.GetGenericTypeDefinition().Equals(typeof(Task<>)))
+            else if (isTaskOfT)
             {
-              // Task.FromResult over an object builds a Task of object, not of the declared result
-              // type.
-              invocation.ReturnValue = Task.FromResult(returnValue);
+              // The value is read as T and returned as a Task of the declared result type.
+              invocation.ReturnValue = typeof(Task).GetMethod(nameof(Task.FromResult)).MakeGenericMethod(valueType).Invoke(null, new[] { returnValue });
             }
             else
             {

@@ -9,6 +9,6 @@ namespace RabbitMQ.Core.Model
         fanout = 1,
         direct =2,
         topic = 3,
-        header = 4
+        headers = 4
     }
 }

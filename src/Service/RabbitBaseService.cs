@@ -21,8 +21,8 @@ namespace RabbitMQ.Core.Service
             {
                 var factory = new ConnectionFactory
                 {
-                    Port = port,
                     Endpoint = new AmqpTcpEndpoint(new Uri("amqp://" + ip + "/")),
+                    Port = port,
                     UserName = userName,
                     Password = password,
                     VirtualHost = virtualHost,

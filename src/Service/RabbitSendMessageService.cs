@@ -43,10 +43,8 @@ namespace RabbitMQ.Core.Service
                     var msgBody = Encoding.UTF8.GetBytes(message);
                     if (!string.IsNullOrEmpty(RabbitConfig.Exchange))
                     {
-                        // The exchange is declared non-durable here, while Receive declares it
-                        // with DurableQueue; differing flags on one name make the broker refuse
-                        // the second declare.
-                        channel.ExchangeDeclare(RabbitConfig.Exchange, RabbitConfig.ExchangeType.ToString(), false, false, null);
+                        // Declared durable with DurableQueue, as Receive declares it.
+                        channel.ExchangeDeclare(RabbitConfig.Exchange, RabbitConfig.ExchangeType.ToString(), RabbitConfig.DurableQueue, false, null);
                     }
                     channel.QueueDeclare(RabbitConfig.QueueName, RabbitConfig.DurableQueue, false, false, null);
                     var properties = channel.CreateBasicProperties();
