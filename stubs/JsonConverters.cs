@@ -76,13 +76,12 @@ namespace TaldaLix.Core
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
             var json = new JObject();
-            foreach (var type in value.GetType().GetInterfaces().Where(i => i != typeof(IProxyTargetAccessor)))
+            // GetInterfaces already holds every inherited interface, so each is visited once.
+            var properties = value.GetType().GetInterfaces().Where(i => i != typeof(IProxyTargetAccessor)).SelectMany(i => i.GetProperties());
+            foreach (var property in properties.Where(p => p.GetIndexParameters().Length == 0 && json[p.Name] == null))
             {
-                foreach (var property in InterfaceProperties(type).Where(p => json[p.Name] == null))
-                {
-                    var propertyValue = property.GetValue(value);
-                    json[property.Name] = propertyValue == null ? JValue.CreateNull() : JToken.FromObject(propertyValue, serializer);
-                }
+                var propertyValue = property.GetValue(value);
+                json[property.Name] = propertyValue == null ? JValue.CreateNull() : JToken.FromObject(propertyValue, serializer);
             }
             json.WriteTo(writer);
         }
