@@ -65,21 +65,21 @@ namespace RabbitMQ.Core.Tests
             JsonConvert.DefaultSettings = () => settings;
         }
 
-        public static IConfiguration Configuration(int timeout = 10000) => new ConfigurationBuilder()
+        public static IConfiguration Configuration() => new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string>
             {
                 ["RabbitMQ:ServerNameMQ"] = "localhost",
                 ["RabbitMQ:VirtualHostMQ"] = "/",
                 ["RabbitMQ:UserNameMQ"] = "guest",
                 ["RabbitMQ:PasswordMQ"] = "guest",
-                ["RabbitMQ:RESPONSE_TIMEOUT"] = timeout.ToString(),
+                ["RabbitMQ:RESPONSE_TIMEOUT"] = "10000",
             })
             .Build();
 
-        public static ServiceProvider Provider(int timeout = 10000, Action<ServiceCollection> register = null)
+        public static ServiceProvider Provider(Action<ServiceCollection> register = null)
         {
             var services = new ServiceCollection();
-            services.AddSingleton<IRabbitMQConfiguration>(new RabbitMQConfiguration(Configuration(timeout)));
+            services.AddSingleton<IRabbitMQConfiguration>(new RabbitMQConfiguration(Configuration()));
             services.AddSingleton<IConnectionMQFactory, ConnectionMQFactory>();
             register?.Invoke(services);
             return services.BuildServiceProvider();

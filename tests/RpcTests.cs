@@ -77,7 +77,7 @@ namespace RabbitMQ.Core.Tests
         [Fact]
         public void CallCarriesHeadersAndReturnsTheReply()
         {
-            using var provider = Broker.Provider(register: s => s.AddSingleton<IScopeContextAccessor, Scope>());
+            using var provider = Broker.Provider(s => s.AddSingleton<IScopeContextAccessor, Scope>());
             using var connection = provider.GetRequiredService<IConnectionMQFactory>().CreateConnectionMQ();
             JsonConvert.DefaultSettings().BindInterface(typeof(IOperationResult<string>));
             var queueName = "headers-" + Guid.NewGuid();
