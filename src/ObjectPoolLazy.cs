@@ -38,6 +38,7 @@ namespace RabbitMQ.Core
             do
             {
                 this.pool.TryTake(out item);
+                lock (this.pool)
                 if (ifEmptyCreateNew && item == null && this.countItems < PoolSize)
                 {
                     this.countItems++;

@@ -59,6 +59,8 @@ namespace RabbitMQ.Core
         {
             IOperationResult<string> result = null;
             var connectionFactory = serviceProvider.GetRequiredService<IConnectionMQFactory>();
+            // The reply queue and handler are fields, so calls on one client take turns.
+            lock (respQueue)
             using (var connection = connectionFactory.CreateConnectionMQ())
             {
                 using (var channel = connection.GetChannel())

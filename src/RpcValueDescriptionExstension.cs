@@ -46,7 +46,9 @@ namespace RabbitMQ.Core
             if (includeTypeDescription)
             {
                 defaultType = defaultType ?? typeof(object);
-                type =
+                // The peer's type names only narrow a declared type; with none declared the value
+                // is read as plain JSON, so the peer cannot pick the type that is created.
+                type = defaultType == typeof(object) ? defaultType :
                  description.Types?.Select(t => GetType(t))
                      .FirstOrDefault(t => t != null && defaultType.IsAssignableFrom(t) && t.GetInterfaces().All(i => i != typeof(IMarkerExcludeFromRpcType))) ?? defaultType;
 

@@ -1,6 +1,7 @@
 using DradaVel.OperationResults;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using RabbitMQ.Core.Contracts;
 using RabbitMQ.Core.Interceptors;
 using Spbex.Core.Infrastructure;
@@ -10,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -100,6 +102,35 @@ namespace RabbitMQ.Core.Tests
         }
 
         [Fact]
+        public void CallsOnOneClientKeepTheirOwnReplies()
+        {
+            using var provider = Broker.Provider();
+            var factory = provider.GetRequiredService<IConnectionMQFactory>();
+            using IConnectionMQ slowConnection = factory.CreateConnectionMQ(), fastConnection = factory.CreateConnectionMQ();
+            JsonConvert.DefaultSettings().BindInterface(typeof(IOperationResult<string>));
+            var queueName = "turns-" + Guid.NewGuid();
+            foreach (var (connection, name, delay) in new[] { (slowConnection, "slow", 1000), (fastConnection, "fast", 200) })
+            {
+                new RpcWorker().StartWorker(connection, queueName + name, message =>
+                {
+                    Thread.Sleep(delay);
+                    return message.Body;
+                });
+            }
+            using var client = new RpcClient { RESPONSE_TIMEOUT = 10000 };
+            client.Call(provider, queueName + "fast", new object[] { "warm" }); // so that the first call below waits first
+
+            var slow = Task.Factory.StartNew(() => client.Call(provider, queueName + "slow", new object[] { "slow" }), TaskCreationOptions.LongRunning);
+            Thread.Sleep(300);
+            var fast = client.Call(provider, queueName + "fast", new object[] { "fast" });
+
+            Assert.Contains("fast", fast.Item);
+            Assert.Contains("slow", slow.Result.Item);
+            Broker.Delete(queueName + "slow");
+            Broker.Delete(queueName + "fast");
+        }
+
+        [Fact]
         public void ValueDescriptionRules()
         {
             Broker.Configuration(); // sets the shared JSON settings
@@ -110,10 +141,9 @@ namespace RabbitMQ.Core.Tests
             Assert.Contains(typeof(Data).AssemblyQualifiedName, new Data().ToRpcValueDescription(true, true).Types);
             Assert.Null(new Data().ToRpcValueDescription(false, false).Types);
 
-            var asObject = new Data { Name = "b", Size = 2 }.ToRpcValueDescription(false, true).FromRpcValueDescription(typeof(object), true);
-            var data = Assert.IsAssignableFrom<IData>(asObject);
-            Assert.IsNotType<Data>(data);
-            Assert.Equal(("b", 2), (data.Name, data.Size));
+            var named = new RpcValueDescription { ValueJson = "{\"Name\":\"b\"}", Types = new[] { typeof(Data).ToString() } };
+            Assert.Equal("b", (string)Assert.IsType<JObject>(named.FromRpcValueDescription(typeof(object), true))["Name"]);
+            Assert.Equal("b", Assert.IsType<Data>(named.FromRpcValueDescription(typeof(IData), true)).Name);
 
             var list = new List<Data> { new Data { Name = "c" } }.ToRpcValueDescription(false, true)
                 .FromRpcValueDescription(typeof(IEnumerable<IData>), true);

@@ -10,6 +10,7 @@ namespace RabbitMQ.Core.Model
         /// instance connects first.
         /// </summary>
         public static IConnection Connection;
+        private static readonly object connectionLock = new object();
         public RabbitConfigModel RabbitConfig { get; set; }
         public ReceiveServerBase(RabbitConfigModel config)
         {
@@ -17,8 +18,7 @@ namespace RabbitMQ.Core.Model
         }
         public IConnection GetConnection()
         {
-            // The null check has no lock, so two threads calling at once can each open a
-            // connection.
+            lock (connectionLock)
             if (Connection == null)
                 Connection = RabbitBaseService.GetConnection(RabbitConfig.IP, RabbitConfig.Port, RabbitConfig.UserName, RabbitConfig.Password, RabbitConfig.VirtualHost, 60);
             return Connection;
