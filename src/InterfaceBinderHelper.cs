@@ -37,8 +37,6 @@ namespace RabbitMQ.Core
 
         public static void AddInterfacesFromMethod(this IList<Type> typeList, MethodInfo methodInfo)
         {
-            var methodName = methodInfo.Name;
-
             var parameterType = methodInfo.GetParameters().Select(p => p.ParameterType).ToList();
             parameterType.Add(methodInfo.ReturnType);
             foreach (var type in parameterType) AddInterfacesFromType(typeList, type);

@@ -77,7 +77,7 @@ namespace RabbitMQ.Core
                         var props = this.CreateProps(channel.Model);
 
                         props.Headers = props.Headers ?? new Dictionary<string, object>();
-                        props.Headers.Add("IsStrongTypeNames", (bool)connection.IsStrongTypeNames);
+                        props.Headers.Add("IsStrongTypeNames", connection.IsStrongTypeNames);
                         if (scopeContext?.ApplicationIdentity != null)
                         {   
                             props.Headers.Add("ApplicationIdentity", scopeContext.ApplicationIdentity);

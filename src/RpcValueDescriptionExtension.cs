@@ -35,7 +35,7 @@ namespace RabbitMQ.Core
                 types = null;
             }
 
-            return new RpcValueDescription() { Types = types, ValueJson = JsonConvert.SerializeObject(value) };
+            return new RpcValueDescription() { Types = types, ValueJson = valueJson };
         }
 
         static ConcurrentDictionary<Type, bool> bindInterfaceCache = new ConcurrentDictionary<Type, bool>(); 
@@ -74,8 +74,7 @@ namespace RabbitMQ.Core
                 type = defaultType;
             }
 
-            var deserializedValue = JsonConvert.DeserializeObject(description.ValueJson, type);
-            return deserializedValue;
+            return JsonConvert.DeserializeObject(description.ValueJson, type);
         }
 
         static ConcurrentDictionary<string, Type> typeResolverCache = new ConcurrentDictionary<string, Type>();

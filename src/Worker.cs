@@ -25,7 +25,6 @@ namespace RabbitMQ.Core
         protected override void OnReceived(object model, BasicDeliverEventArgs args)
         {
             var body = args.Body;
-            var receivedProps = args.BasicProperties;
 
             try
             {

@@ -29,8 +29,7 @@ namespace RabbitMQ.Core.Service
                     RequestedHeartbeat = heartbeat
                 };
                 // Each call opens a new connection; callers share one through ReceiveServerBase.
-                IConnection conn = factory.CreateConnection();
-                return conn;
+                return factory.CreateConnection();
             }
             catch (Exception)
             {

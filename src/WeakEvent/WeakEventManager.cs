@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 
 namespace RabbitMQ.Core.WeakEvent
 {
@@ -40,11 +39,6 @@ namespace RabbitMQ.Core.WeakEvent
           eventHandler(this, args);
         }
       }
-    }
-
-    public WeakEventManager()
-    {
-      var autoResetEvent = new AutoResetEvent(false);
     }
 
     public Type EventArgsType => typeof(T);
