@@ -29,8 +29,8 @@ namespace RabbitMQ.Core
 
             this.objectPool = new ObjectPoolLazy<IWrapperModelMQ>(100, () =>
             {
-                var chanel = this.connection.CreateModel();
-                return new WrapperModelMQ(chanel, this);
+                var channel = this.connection.CreateModel();
+                return new WrapperModelMQ(channel, this);
             });
         }
 

@@ -30,7 +30,7 @@ namespace RabbitMQ.Core
 
         protected override void OnReceived(object model, BasicDeliverEventArgs args)
         {
-            IOperationResult<string> operationResultJson = null;
+            IOperationResult<string> operationResult = null;
             var body = args.Body;
             var receivedProps = args.BasicProperties;
 
@@ -49,18 +49,18 @@ namespace RabbitMQ.Core
                 };
                 // The handler's string result is wrapped as a success; any exception thrown inside
                 // it becomes an error result instead of escaping the consumer.
-                operationResultJson = OperationResult.Success<string>(processingFunction.Invoke(inMessage));
+                operationResult = OperationResult.Success<string>(processingFunction.Invoke(inMessage));
             }
             catch (Exception e)
             {
                 Console.WriteLine(" [.] Error : " + e.Message);
-                operationResultJson = OperationResult<string>.Error(e.ToString());
+                operationResult = OperationResult<string>.Error(e.ToString());
             }
             // Publishing has its own try block, so a failed send is logged and never stops the ack
             // below.
             try
             {
-                var jsonStr = JsonConvert.SerializeObject(operationResultJson);
+                var jsonStr = JsonConvert.SerializeObject(operationResult);
                 var responseBytes = Encoding.UTF8.GetBytes(jsonStr);
                 // The empty exchange name sends to the default exchange, which routes straight to
                 // the queue named in ReplyTo.
@@ -69,7 +69,7 @@ namespace RabbitMQ.Core
             catch (Exception e)
             {
                 Console.WriteLine(" [.] Error : " + e.Message);
-                operationResultJson = OperationResult<string>.Error(e.ToString());
+                operationResult = OperationResult<string>.Error(e.ToString());
             }
             finally
             {

@@ -39,13 +39,13 @@ namespace RabbitMQ.Core.Interceptors
     {
       var serviceType = typeof(TService);
       // Создаем для каждого EventHadler свой EventManager
-      foreach (var evetnInfo in serviceType.GetEvents())
-        CreateEventManager(evetnInfo);
+      foreach (var eventInfo in serviceType.GetEvents())
+        CreateEventManager(eventInfo);
       // Подписываемся на очередь соотвутствующую названию EventHandler-а с типом имени {имя-сервиса}ИмяСобытия
       foreach (var eventManager in eventManagers)
       {
         var reciver = CreateReciver(eventManager.Key);
-        EventHandler<string> recivierEventHandler = (object sender, string message) =>
+        EventHandler<string> receiverEventHandler = (object sender, string message) =>
         {
           // The message is deserialized to the event's argument type, which is the generic
           // argument of its EventHandler<T>.
@@ -53,7 +53,7 @@ namespace RabbitMQ.Core.Interceptors
           // Эмитирует событие после того как получит его из очереди, таким образом подключаясь к этой очерди
           eventManager.Value.Emit(eventArgs);
         };
-        reciver.OnReceived += recivierEventHandler;
+        reciver.OnReceived += receiverEventHandler;
         recivers.Add(reciver);
       }
     }
@@ -88,18 +88,18 @@ namespace RabbitMQ.Core.Interceptors
       return reciverExchange;
     }
 
-    private void CreateEventManager(EventInfo evetnInfo)
+    private void CreateEventManager(EventInfo eventInfo)
     {
       // Only events declared as the generic EventHandler<T> are supported; a non-generic handler
       // type throws IndexOutOfRangeException here.
-      var eventArgsType = evetnInfo.EventHandlerType.GetGenericArguments()[0];
+      var eventArgsType = eventInfo.EventHandlerType.GetGenericArguments()[0];
       var eventManagerType = typeof(WeakEventManager<>).MakeGenericType(eventArgsType);
       var weakEventManager = (IEventManager)Activator.CreateInstance(eventManagerType);
-      eventManagers.TryAdd(evetnInfo.Name, weakEventManager);
+      eventManagers.TryAdd(eventInfo.Name, weakEventManager);
       // Maps the accessor names, such as add_X and remove_X, back to the event name, so
       // intercepted calls can be recognised by method name.
-      eventAdd.TryAdd(evetnInfo.GetAddMethod().Name, evetnInfo.Name);
-      eventRemove.TryAdd(evetnInfo.GetRemoveMethod().Name, evetnInfo.Name);
+      eventAdd.TryAdd(eventInfo.GetAddMethod().Name, eventInfo.Name);
+      eventRemove.TryAdd(eventInfo.GetRemoveMethod().Name, eventInfo.Name);
     }
 
     private bool IsAddEventHandler(IInvocation invocation) => eventAdd.ContainsKey(invocation.Method.Name);

@@ -20,12 +20,12 @@ namespace RabbitMQ.Publisher
         {
             using (var connection = this.connectionFactory.CreateConnectionMQ())
             {
-                using (var chanel = connection.GetChannel())
+                using (var channel = connection.GetChannel())
                 {
                     var body = Encoding.UTF8.GetBytes(message);
-                    var properties = chanel.Model.CreateBasicProperties();
+                    var properties = channel.Model.CreateBasicProperties();
                     properties.Persistent = true;
-                    chanel.Model.BasicPublish("", queueName, properties, body);
+                    channel.Model.BasicPublish("", queueName, properties, body);
                 }
             }
         }
